@@ -305,7 +305,7 @@ namespace ManagerService.Controllers
                 // Retrieve resources
                 List<ResourceDTO> resourcesDTO = new List<ResourceDTO>();
                 // Media are gathered from the section image and from the JSON in each section's
-                // data. Only MAP and SLIDER data name media; other types add only their section
+                // data. Only Map and Slider data name media; other types add only their section
                 // image.
                 foreach(SectionDTO sectionDTO in sectionsDTO)
                 {
@@ -318,7 +318,7 @@ namespace ManagerService.Controllers
                     //Data
                     switch (sectionDTO.type)
                     {
-                        case SectionType.MAP:
+                        case SectionType.Map:
                             // Map
                             MapDTO mapDTO = JsonConvert.DeserializeObject<MapDTO>(sectionDTO.data);
 
@@ -340,7 +340,7 @@ namespace ManagerService.Controllers
                                 }
                             }
                             break;
-                        case SectionType.SLIDER:
+                        case SectionType.Slider:
                             //Slider
                             SliderDTO slider = JsonConvert.DeserializeObject<SliderDTO>(sectionDTO.data);
                             foreach(ImageDTO image in slider.images)
@@ -351,16 +351,16 @@ namespace ManagerService.Controllers
                                 }
                             }
                             break;
-                        case SectionType.PUZZLE:
+                        case SectionType.Puzzle:
                             // Nothing to do
                             break;
-                        case SectionType.VIDEO:
+                        case SectionType.Video:
                             // Nothing to do
                             break;
-                        case SectionType.MEMORY:
+                        case SectionType.Memory:
                             // Nothing to do we have no ressources
                             break;
-                        case SectionType.MULTIPLE_CHOICE:
+                        case SectionType.MultipleChoice:
                             // Nothing to do we have no resources
                             break;
                         default:
@@ -468,7 +468,7 @@ namespace ManagerService.Controllers
                         // Media ids here must mirror what Export collects for each section type; a
                         // type whose data names media in Export but not here would be imported
                         // without those media.
-                        case SectionType.MAP:
+                        case SectionType.Map:
                             // Map
                             MapDTO mapDTO = JsonConvert.DeserializeObject<MapDTO>(sectionDTO.data);
                             //Icon
@@ -488,7 +488,7 @@ namespace ManagerService.Controllers
                                 }
                             }
                             break;
-                        case SectionType.SLIDER:
+                        case SectionType.Slider:
                             //Slider
                             SliderDTO slider = JsonConvert.DeserializeObject<SliderDTO>(sectionDTO.data);
                             foreach(ImageDTO image in slider.images)
@@ -499,15 +499,15 @@ namespace ManagerService.Controllers
                                 }
                             }
                             break;
-                        case SectionType.PUZZLE:
+                        case SectionType.Puzzle:
                             // Nothing to do
                             break;
-                        case SectionType.VIDEO:
+                        case SectionType.Video:
                             // Nothing to do
                             break;
-                        // No MULTIPLE_CHOICE case here, unlike Export; it falls to default and so
+                        // No MultipleChoice case here, unlike Export; it falls to default and so
                         // also imports no media.
-                        case SectionType.MEMORY:
+                        case SectionType.Memory:
                             // Nothing to do
                             break;
                         default:

@@ -1,5 +1,3 @@
-using MQTTnet.Client;
-using MQTTnet.Client.Options;
 using System;
 using Microsoft.Extensions.DependencyInjection;
 using MQTTnet;
@@ -16,7 +14,7 @@ namespace VallaRix.Service.Extensions
     public static class ServiceCollectionExtension
     {
         /// <summary>
-        /// Registers <see cref="IMqttClientOptions"/> with DI container
+        /// Registers <see cref="MqttClientOptions"/> with DI container
         /// </summary>
         /// <param name="services">The <see cref="IServiceCollection"/> to be extended</param>        
         /// <returns>The services</returns>
@@ -47,8 +45,8 @@ namespace VallaRix.Service.Extensions
         private static IServiceCollection AddMqttClientServiceWithConfig(this IServiceCollection services,
             Action<AspCoreMqttClientOptionBuilder> configure)
         {
-            // Register IMqttClientOptions
-            services.AddSingleton<IMqttClientOptions>(serviceProvider =>
+            // Register MqttClientOptions
+            services.AddSingleton<MqttClientOptions>(serviceProvider =>
             {
                 // The builder takes the service provider so that options can depend on other
                 // registered services.

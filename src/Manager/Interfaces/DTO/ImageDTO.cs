@@ -1,0 +1,7 @@
+namespace Manager.Interfaces.DTO
+{
+    public class ImageDTO
+    {
+        public string resourceId { get; set; }
+    }
+}

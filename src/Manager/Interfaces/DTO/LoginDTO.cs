@@ -1,0 +1,8 @@
+namespace Manager.Interfaces.DTO
+{
+    public class LoginDTO
+    {
+        public string email { get; set; }
+        public string password { get; set; }
+    }
+}

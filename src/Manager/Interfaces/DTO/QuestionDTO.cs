@@ -1,0 +1,6 @@
+namespace Manager.Interfaces.DTO
+{
+    public class QuestionDTO
+    {
+    }
+}

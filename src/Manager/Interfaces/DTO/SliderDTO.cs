@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Manager.Interfaces.DTO
+{
+    public class SliderDTO
+    {
+        public List<ImageDTO> images { get; set; }
+    }
+}

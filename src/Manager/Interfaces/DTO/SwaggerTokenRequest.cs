@@ -1,0 +1,8 @@
+namespace Manager.Interfaces.DTO
+{
+    public class SwaggerTokenRequest
+    {
+        public string username { get; set; }
+        public string password { get; set; }
+    }
+}

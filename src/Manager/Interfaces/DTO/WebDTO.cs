@@ -1,0 +1,7 @@
+namespace Manager.Interfaces.DTO
+{
+    public class WebDTO
+    {
+        public string source { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Manager.Interfaces.Models
+{
+    public enum ResourceType
+    {
+        Image,
+        Movie,
+        Flyer
+    }
+}

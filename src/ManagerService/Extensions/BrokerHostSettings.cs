@@ -1,0 +1,8 @@
+namespace ManagerService.Extensions
+{
+    public class BrokerHostSettings
+    {
+        public string Host { get; set; }
+        public int Port { get; set; }
+    }
+}
