@@ -18,7 +18,9 @@ namespace ManagerService.Tests
             string configuration = await CreateConfiguration();
             var anonymous = Service.Factory.CreateClient();
             string id = Id(await Call(HttpMethod.Post, "api/Device", new { identifier = "tablet-1", name = "Entrance", configurationId = configuration, batteryLevel = 80 }, client: anonymous));
-            var again = await Call(HttpMethod.Post, "api/Device", new { identifier = "tablet-1", name = "Entrance hall", configurationId = configuration }, client: anonymous);
+            await Call(HttpMethod.Post, "api/Device", new { identifier = "tablet-1", name = "Taken", configurationId = configuration }, HttpStatusCode.Conflict, anonymous);
+            Assert.Equal("Entrance", (await Get($"api/Device/{id}/detail")).GetProperty("name").GetString());
+            var again = await Post("api/Device", new { identifier = "tablet-1", name = "Entrance hall", configurationId = configuration });
             Assert.Equal(id, Id(again));
             Assert.Single(await List("api/Device"), d => d.GetProperty("name").GetString() == "Entrance hall");
             Assert.DoesNotContain(await List("api/Device"), d => d.GetProperty("name").GetString() == "Entrance");

@@ -68,6 +68,7 @@ namespace ManagerService.Tests
         public async Task ASectionNeedsAConfigurationAndAKnownId()
         {
             await Post("api/Section", new { label = "Orphan", type = Map }, HttpStatusCode.BadRequest);
+            await Post("api/Section", new { label = "Lost", type = Map, configurationId = NewId() }, HttpStatusCode.NotFound);
             await Put("api/Section", new { id = NewId(), label = "Ghost" }, HttpStatusCode.NotFound);
         }
 

@@ -1,11 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -22,9 +20,11 @@ namespace ManagerService.Tests
         {
             var user = await Post("api/User", new { email = "sign.up@example.org", password = "pass-1" });
             Assert.Equal("sign.up@example.org", user.GetProperty("email").GetString());
+            await Service.Token("sign.up@example.org", "pass-1");
 
-            var stored = (await Get("api/User")).EnumerateArray().Single(u => Id(u) == Id(user));
-            Assert.Equal(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("pass-1"))), stored.GetProperty("password").GetString());
+            // The list gives no password hash nor token.
+            var listed = (await Get("api/User")).EnumerateArray().Single(u => Id(u) == Id(user));
+            Assert.Equal(new[] { "id", "email" }, listed.EnumerateObject().Select(p => p.Name));
 
             await Post("api/User", new { email = "sign.up@example.org", password = "other" }, HttpStatusCode.Conflict);
         }
@@ -49,33 +49,36 @@ namespace ManagerService.Tests
         }
 
         [Fact]
-        public async Task WrongCredentialsAndForeignTokensAreRefused()
+        public async Task WrongCredentialsAreRefusedWithAMessage()
         {
             await Post("api/User", new { email = "refused@example.org", password = "pass-3" });
-            await Post("api/Authentication/Authenticate", new { email = "refused@example.org", password = "wrong" }, HttpStatusCode.Unauthorized);
+            var refused = await Post("api/Authentication/Authenticate", new { email = "refused@example.org", password = "wrong" }, HttpStatusCode.Unauthorized);
+            Assert.Equal(JsonValueKind.String, refused.ValueKind);
             await Post("api/Authentication/Authenticate", new { email = "nobody@example.org", password = "pass-3" }, HttpStatusCode.Unauthorized);
-
-            // The token stored with a user is signed with another key, so it opens nothing.
-            var stored = (await Get("api/User")).EnumerateArray().Single(u => u.GetProperty("email").GetString() == "refused@example.org");
-            var client = Service.Factory.CreateClient();
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", stored.GetProperty("token").GetString());
-            await Call(HttpMethod.Get, "api/User", status: HttpStatusCode.Unauthorized, client: client);
         }
 
         [Fact]
-        public async Task UsersAreListedReadUpdatedAndDeleted()
+        public async Task UsersAreListedReadUpdatedAndDeletedByThemselves()
         {
             string id = Id(await Post("api/User", new { email = "managed@example.org", password = "pass-4" }));
             Assert.Contains(await List("api/User"), u => Id(u) == id);
             Assert.Equal("managed@example.org", (await Get("api/User/" + id)).GetProperty("email").GetString());
             await Get("api/User/" + NewId(), HttpStatusCode.NotFound);
 
-            var updated = await Put("api/User", new { id, email = "renamed@example.org", password = "hash" });
+            await Put("api/User", new { id, email = "taken@example.org", password = "other" }, HttpStatusCode.Forbidden);
+            await Delete("api/User/" + id, HttpStatusCode.Forbidden);
+            var self = Service.Factory.CreateClient();
+            self.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await Service.Token("managed@example.org", "pass-4"));
+
+            var updated = await Call(HttpMethod.Put, "api/User", new { id, email = "renamed@example.org" }, client: self);
             Assert.Equal("renamed@example.org", updated.GetProperty("email").GetString());
             Assert.Equal("renamed@example.org", (await Get("api/User/" + id)).GetProperty("email").GetString());
+            self.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", await Service.Token("renamed@example.org", "pass-4"));
+            await Call(HttpMethod.Put, "api/User", new { id, email = "renamed@example.org", password = "pass-5" }, client: self);
+            await Service.Token("renamed@example.org", "pass-5");
             await Put("api/User", new { id = NewId(), email = "ghost@example.org" }, HttpStatusCode.NotFound);
 
-            await Delete("api/User/" + id);
+            await Call(HttpMethod.Delete, "api/User/" + id, status: HttpStatusCode.Accepted, client: self);
             await Get("api/User/" + id, HttpStatusCode.NotFound);
             await Delete("api/User/" + id, HttpStatusCode.NotFound);
         }

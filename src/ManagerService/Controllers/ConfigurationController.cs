@@ -231,11 +231,6 @@ namespace ManagerService.Controllers
                     throw new KeyNotFoundException("Configuration does not exist");
                 }
 
-                // The setup is removed before devices are detached, so a failure in the device
-                // loop returns 500 with the setup already gone and some devices still pointing at
-                // its id.
-                _configurationService.Remove(id);
-
                 // Remove the configuration has on device assigned
                 List<Device> deviceToRemove = _deviceService.GetAllWithConfig(id);
 
@@ -248,6 +243,10 @@ namespace ManagerService.Controllers
 
                     _deviceService.Update(d.Id, d);
                 }
+
+                // The setup is removed once its devices are detached, so a failure in the device
+                // loop leaves it in place for a retry.
+                _configurationService.Remove(id);
 
                 // Send mqtt
                 MqttClientService.PublishMessage("config/" + id, JsonConvert.SerializeObject(new PlayerMessageDTO
@@ -423,11 +422,6 @@ namespace ManagerService.Controllers
                 newConfiguration.SecondaryColor = exportConfiguration.secondaryColor;
                 newConfiguration.Languages = exportConfiguration.languages;
 
-                // The setup is stored before any section or media. If a later step throws, the
-                // request returns 500 but the setup and the sections already done stay stored, and
-                // a retry then gets 409 because the id exists.
-                _configurationService.Create(newConfiguration);
-
                 // Sections whose id is already stored are skipped entirely, including their media,
                 // so importing over a partly present system adds only the missing sections. The
                 // existence check runs once per section as the loop reaches it.
@@ -459,8 +453,6 @@ namespace ManagerService.Controllers
                         // skips it, so the section is stored pointing at a missing media item.
                         createResource(exportConfiguration.resources.Where(r => r.id == newSection.ImageId).FirstOrDefault());
                     }
-
-                    _sectionService.Create(newSection);
 
                     // Datas
                     switch (sectionDTO.type)
@@ -513,7 +505,15 @@ namespace ManagerService.Controllers
                         default:
                             break;
                     }
+
+                    // Stored after its media, so a section whose media fail is imported again on a retry.
+                    _sectionService.Create(newSection);
                 }
+
+                // The setup is stored last: if a section or media step throws, the request returns
+                // 500 without it, and a retry imports what is missing.
+                _configurationService.Create(newConfiguration);
+
                 return new ObjectResult("The configuration has been successfully imported") //202
                 {
                     StatusCode = 202

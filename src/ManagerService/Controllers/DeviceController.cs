@@ -97,6 +97,11 @@ namespace ManagerService.Controllers
                 // Ajout seulement si l'appareil n'existe pas !
                 if (_deviceService.IsExistIdentifier(newDevice.identifier))
                 {
+                    // Only a signed-in user may overwrite a registered device.
+                    if (!User.Identity.IsAuthenticated)
+                    {
+                        throw new InvalidOperationException("This device already exists");
+                    }
                     device = _deviceService.GetByIdentifier(newDevice.identifier);
                     device.DateUpdate = DateTime.Now;
                 } 

@@ -198,6 +198,7 @@ namespace ManagerService.Controllers
         /// </summary>
         [ProducesResponseType(typeof(SectionDTO), 200)]
         [ProducesResponseType(typeof(string), 400)]
+        [ProducesResponseType(typeof(string), 404)]
         [ProducesResponseType(typeof(string), 409)]
         [ProducesResponseType(typeof(string), 500)]
         [HttpPost]
@@ -346,6 +347,10 @@ namespace ManagerService.Controllers
             catch (ArgumentNullException e)
             {
                 return new BadRequestObjectResult(e.Message);
+            }
+            catch (KeyNotFoundException e)
+            {
+                return new NotFoundObjectResult(e.Message);
             }
             catch (InvalidOperationException e)
             {

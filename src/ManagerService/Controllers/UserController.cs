@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Security.Claims;
 using Manager.Framework.Business;
 using Manager.Interfaces.DTO;
 using Manager.Interfaces.Models;
@@ -36,7 +37,7 @@ namespace ManagerService.Controllers
 			_profileLogic = profileLogic;
 		}
 
-		[ProducesResponseType(typeof(List<User>), 200)]
+		[ProducesResponseType(typeof(List<UserDetailDTO>), 200)]
 		[ProducesResponseType(typeof(string), 500)]
 		[HttpGet]
 		public ObjectResult Get()
@@ -44,7 +45,7 @@ namespace ManagerService.Controllers
 			try
 			{
 				List<User> users = _userService.GetAll();
-				return Ok(users);
+				return Ok(users.Select(u => u.ToDTO()));
 			}
 			catch (Exception e)
 			{
@@ -122,6 +123,7 @@ namespace ManagerService.Controllers
 
 		[ProducesResponseType(typeof(UserDetailDTO), 200)]
 		[ProducesResponseType(typeof(string), 400)]
+		[ProducesResponseType(typeof(string), 403)]
 		[ProducesResponseType(typeof(string), 404)]
 		[ProducesResponseType(typeof(string), 500)]
 		[HttpPut]
@@ -138,6 +140,16 @@ namespace ManagerService.Controllers
 					throw new KeyNotFoundException("User does not exist");
 				}
 
+				if (!string.Equals(user.Email, User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+				{
+					throw new UnauthorizedAccessException("Only this user can update this account");
+				}
+
+				// Omitted passwords keep the stored hash; the token and creation date stay as stored.
+				updatedUser.Password = string.IsNullOrEmpty(updatedUser.Password) ? user.Password : _profileLogic.HashPassword(updatedUser.Password);
+				updatedUser.Token = user.Token;
+				updatedUser.DateCreation = user.DateCreation;
+
 				User duser = _userService.Update(updatedUser.Id, updatedUser);
 				return Ok(duser.ToDTO());
 			}
@@ -149,6 +161,10 @@ namespace ManagerService.Controllers
 			{
 				return NotFound(e.Message);
 			}
+			catch (UnauthorizedAccessException e)
+			{
+				return new ObjectResult(e.Message) { StatusCode = StatusCodes.Status403Forbidden };
+			}
 			catch (Exception e)
 			{
 				return new ObjectResult(e.Message) { StatusCode = StatusCodes.Status500InternalServerError };
@@ -157,6 +173,7 @@ namespace ManagerService.Controllers
 
 		[ProducesResponseType(typeof(string), 202)]
 		[ProducesResponseType(typeof(string), 400)]
+		[ProducesResponseType(typeof(string), 403)]
 		[ProducesResponseType(typeof(string), 404)]
 		[ProducesResponseType(typeof(string), 500)]
 		[HttpDelete("{id}")]
@@ -174,6 +191,11 @@ namespace ManagerService.Controllers
 					throw new KeyNotFoundException("User does not exist");
 				}
 
+				if (!string.Equals(user.Email, User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+				{
+					throw new UnauthorizedAccessException("Only this user can delete this account");
+				}
+
 				_userService.Remove(id);
 				return new ObjectResult("The user has been deleted") { StatusCode = StatusCodes.Status202Accepted };
 			}
@@ -184,6 +206,10 @@ namespace ManagerService.Controllers
 			catch (KeyNotFoundException e)
 			{
 				return NotFound(e.Message);
+			}
+			catch (UnauthorizedAccessException e)
+			{
+				return new ObjectResult(e.Message) { StatusCode = StatusCodes.Status403Forbidden };
 			}
 			catch (Exception e)
 			{

@@ -58,7 +58,7 @@ namespace ManagerService.Service.Controllers
             catch (UnauthorizedAccessException e)
             {
                 _logger?.LogError(e, $"Authentication error for user '{email}': unauthorized access");
-                return Unauthorized(e);
+                return Unauthorized(e.Message);
             }
             catch (Exception e)
             {
