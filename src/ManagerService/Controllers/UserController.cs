@@ -140,7 +140,7 @@ namespace ManagerService.Controllers
 					throw new KeyNotFoundException("User does not exist");
 				}
 
-				if (!string.Equals(user.Email, User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+				if (!IsSignedInAs(user))
 				{
 					throw new UnauthorizedAccessException("Only this user can update this account");
 				}
@@ -191,7 +191,7 @@ namespace ManagerService.Controllers
 					throw new KeyNotFoundException("User does not exist");
 				}
 
-				if (!string.Equals(user.Email, User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase))
+				if (!IsSignedInAs(user))
 				{
 					throw new UnauthorizedAccessException("Only this user can delete this account");
 				}
@@ -215,6 +215,14 @@ namespace ManagerService.Controllers
 			{
 				return new ObjectResult(e.Message) { StatusCode = StatusCodes.Status500InternalServerError };
 			}
+		}
+
+		/// <summary>
+		/// True when the bearer token was given to this user (tokens carry the email, lowercased).
+		/// </summary>
+		private bool IsSignedInAs(User user)
+		{
+			return string.Equals(user.Email, User.FindFirst(ClaimTypes.Email)?.Value, StringComparison.OrdinalIgnoreCase);
 		}
 	}
 }
