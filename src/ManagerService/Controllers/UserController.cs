@@ -104,8 +104,8 @@ namespace ManagerService.Controllers
 				}
 
 				newUser.Password = _profileLogic.HashPassword(newUser.Password);
-				User duser = _userService.Create(newUser);
-				return Ok(duser.ToDTO());
+				User userCreated = _userService.Create(newUser);
+				return Ok(userCreated.ToDTO());
 			}
 			catch (ArgumentNullException e)
 			{
@@ -150,8 +150,8 @@ namespace ManagerService.Controllers
 				updatedUser.Token = user.Token;
 				updatedUser.DateCreation = user.DateCreation;
 
-				User duser = _userService.Update(updatedUser.Id, updatedUser);
-				return Ok(duser.ToDTO());
+				User userUpdated = _userService.Update(updatedUser.Id, updatedUser);
+				return Ok(userUpdated.ToDTO());
 			}
 			catch (ArgumentNullException e)
 			{
