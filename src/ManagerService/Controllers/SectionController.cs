@@ -237,8 +237,7 @@ namespace ManagerService.Controllers
                 section.Description = new List<TranslationDTO>();
     
                 //Order = Index of the new last item
-                int newOrder = _sectionService.GetAllFromConfiguration(newSection.configurationId).Count;
-                section.Order = newOrder;
+                section.Order = _sectionService.GetAllFromConfiguration(newSection.configurationId).Count;
     
                 // These codes decide which translations a new section starts with, one title and
                 // one description per code.
@@ -250,10 +249,6 @@ namespace ManagerService.Controllers
                     { "DE" }
                 };
     
-    
-                //Init data
-                MapDTO mapDto = new MapDTO();
-                SliderDTO sliderDto = new SliderDTO();
     
                 // Each language gets one title and one description placeholder. The switch covers
                 // exactly the four codes in the list, so adding a code without a matching case
@@ -301,7 +296,7 @@ namespace ManagerService.Controllers
                 switch (newSection.type)
                 {
                     case SectionType.Map:
-                        mapDto = new MapDTO();
+                        MapDTO mapDto = new MapDTO();
                         mapDto.mapType = MapTypeApp.hybrid;
                         // A new map starts as a hybrid map at zoom level 18 with no points.
                         mapDto.zoom = 18;
@@ -309,7 +304,7 @@ namespace ManagerService.Controllers
                         section.Data = JsonConvert.SerializeObject(mapDto);
                         break;
                     case SectionType.Slider:
-                        sliderDto = new SliderDTO();
+                        SliderDTO sliderDto = new SliderDTO();
                         sliderDto.images = new List<ImageDTO>();
                         section.Data = JsonConvert.SerializeObject(sliderDto);
                         break;
