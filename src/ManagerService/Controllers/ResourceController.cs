@@ -3,7 +3,6 @@ using Manager.Interfaces.Models;
 using Manager.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using NSwag.Annotations;
@@ -88,7 +87,7 @@ namespace ManagerService.Controllers
                 {
                     throw new KeyNotFoundException("This resource was not found");
                 }
-                byte[] imageBytes = System.Convert.FromBase64String(resource.Data);
+                byte[] imageBytes = Convert.FromBase64String(resource.Data);
 
                 if (resource.Type == ResourceType.Image)
                 {
@@ -125,7 +124,7 @@ namespace ManagerService.Controllers
                     throw new ArgumentNullException("One of resource params is null");
                 }
                 ResourceDTO resource = new ResourceDTO();
-                resource.type = (ResourceType)System.Enum.Parse(typeof(ResourceType), type);
+                resource.type = (ResourceType)Enum.Parse(typeof(ResourceType), type);
                 resource.label = label;
 
                 List<Resource> medias = new List<Resource>();

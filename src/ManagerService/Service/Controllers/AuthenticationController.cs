@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using Manager.Interfaces.DTO;
 using Manager.Services;
 using ManagerService.Service.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
+using Mqtt.Client.AspNetCore.Services;
 using NSwag.Annotations;
 
 namespace ManagerService.Service.Controllers
@@ -51,7 +51,7 @@ namespace ManagerService.Service.Controllers
                     throw new KeyNotFoundException("User not found");
                 }
 
-                Mqtt.Client.AspNetCore.Services.MqttClientService.SetServices(_DeviceDatabaseService, _ConfigurationDatabaseService);
+                MqttClientService.SetServices(_DeviceDatabaseService, _ConfigurationDatabaseService);
 
                 return Ok(token);
             }

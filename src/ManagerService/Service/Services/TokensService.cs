@@ -7,7 +7,6 @@ using System.Text;
 using Manager.Framework.Business;
 using Manager.Interfaces.DTO;
 using Manager.Interfaces.Models;
-using ManagerService.Service;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.IdentityModel.Tokens;
@@ -93,7 +92,7 @@ namespace ManagerService.Service.Services
         {
             var cryptKey = "REPLACE_WITH_TOKEN_SIGNING_KEY_PLACEHOLDER";
 
-            var key = new SymmetricSecurityKey(System.Text.Encoding.UTF8.GetBytes(cryptKey));
+            var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(cryptKey));
 
             //This is used as user claims to store in token
             var claims = new Claim[]
