@@ -21,7 +21,7 @@ namespace ManagerService.Tests
             string image = await CreateResource(Image, "aW1hZ2U=", "Poster");
             string movie = await CreateResource(Movie, "bW92aWU=", "Clip");
 
-            var listed = (await Get("api/Resource")).EnumerateArray().ToList();
+            var listed = await List("api/Resource");
             Assert.Equal(JsonValueKind.Null, listed.Single(r => Id(r) == image).GetProperty("data").ValueKind);
             Assert.Equal("bW92aWU=", listed.Single(r => Id(r) == movie).GetProperty("data").GetString());
             Assert.Equal("Poster", (await Get($"api/Resource/{image}/detail")).GetProperty("label").GetString());
